@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
 using System.Threading;
@@ -70,8 +69,9 @@ namespace ElsaNex
                     return true;
                 }
             }
-            catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+            catch (Exception)
             {
+                // No toolbox answers on the pipe: this start is the first.
                 return false;
             }
         }
@@ -88,7 +88,7 @@ namespace ElsaNex
                         server.ReadByte();
                     }
                 }
-                catch (IOException ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     LogService.Warn("无法监听再次启动：" + ex.Message);
                     return;

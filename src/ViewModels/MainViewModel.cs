@@ -190,7 +190,7 @@ namespace ElsaNex.ViewModels
                 StringBuilder details = new StringBuilder("无法获取工具清单：" + address);
                 for (Exception inner = ex; inner != null; inner = inner.InnerException)
                 {
-                    details.AppendLine().Append(inner.Message);
+                    if (inner.InnerException == null || inner.Message != inner.InnerException.Message) details.AppendLine().Append(inner.Message);
                 }
                 ErrorText = details.ToString();
                 SetStatus("工具清单同步失败：" + ex.GetBaseException().Message, StatusKind.Danger);

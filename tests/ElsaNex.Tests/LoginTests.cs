@@ -205,6 +205,21 @@ namespace ElsaNex.Tests
             });
         }
 
+        [Fact]
+        public void Idle_ClosesTheMainWindow()
+        {
+            AppActivityMonitor.Shared.IdleTimeout = TimeSpan.FromSeconds(2);
+            AppActivityMonitor.Shared.MarkActive();
+            Ui.Run(() =>
+            {
+                using (MainForm form = new MainForm(_backend.SettingsService(), _http, new CloudDriveService(_backend.Settings(), _http)))
+                {
+                    form.Show();
+                    Assert.True(Ui.Pump(() => form.IsDisposed || !form.Visible, 8000));
+                }
+            });
+        }
+
         /// <summary>Runs the built program twice: the second start hands over and ends.</summary>
         [Fact]
         public void SecondStart_HandsOverToTheRunningToolboxAndEnds()
