@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 
 namespace ElsaNex.Services
@@ -38,13 +39,7 @@ namespace ElsaNex.Services
             {
                 return false;
             }
-            // Every byte is compared, so the time taken does not tell how much matched.
-            int difference = expected.Length ^ actual.Length;
-            for (int i = 0; i < Math.Min(expected.Length, actual.Length); i++)
-            {
-                difference |= expected[i] ^ actual[i];
-            }
-            return difference == 0;
+            return expected.SequenceEqual(actual);
         }
     }
 }

@@ -117,9 +117,10 @@ namespace ElsaNex.ViewModels
         public bool IsLoading { get; private set; }
         public bool IsDeploying { get; private set; }
 
+        /// <summary>A download runs, or a deploy, which holds the task between its downloads.</summary>
         public bool IsTaskActive
         {
-            get { return _taskCts != null; }
+            get { return _taskCts != null || IsDeploying; }
         }
 
         public int FirstDeployCount
@@ -215,10 +216,10 @@ namespace ElsaNex.ViewModels
             await DownloadToolAsync(item);
         }
 
-        private Task<DownloadState> DownloadToolAsync(DownloadItemViewModel item)
+        private Task<DownloadState> DownloadToolAsync(DownloadItemViewModel item, bool deployStep = false)
         {
             string fileName = Path.GetFileName(Uri.UnescapeDataString(new Uri(item.Url).AbsolutePath));
-            return TransferAsync(item.Name, item.Url, DownloadDirectory, fileName, false, item.Size, item.Sha256, delegate(DownloadState state, double progress)
+            return TransferAsync(item.Name, item.Url, DownloadDirectory, fileName, false, deployStep, item.Size, item.Sha256, delegate(DownloadState state, double progress)
             {
                 item.State = state;
                 item.Progress = progress;
@@ -232,7 +233,7 @@ namespace ElsaNex.ViewModels
         public async Task DownloadCloudAsync(CloudFileViewModel item, string url, string fileName, string targetDirectory)
         {
             if (item == null) return;
-            DownloadState outcome = await TransferAsync(item.Name, url, targetDirectory, Path.GetFileName(fileName), true, 0, null, delegate(DownloadState state, double progress)
+            DownloadState outcome = await TransferAsync(item.Name, url, targetDirectory, Path.GetFileName(fileName), true, false, 0, null, delegate(DownloadState state, double progress)
             {
                 item.State = state;
                 item.Progress = progress;
@@ -298,7 +299,7 @@ namespace ElsaNex.ViewModels
                     string step = string.Format(CultureInfo.InvariantCulture, "首次部署 {0}/{1}：{2}", i + 1, targets.Count, item.Name);
                     DeployText = step + "（下载中）";
                     OnChanged();
-                    DownloadState state = await DownloadToolAsync(item);
+                    DownloadState state = await DownloadToolAsync(item, true);
                     if (state == DownloadState.Canceled) break;
                     if (state != DownloadState.Completed) continue;
                     item.State = DownloadState.Running;
@@ -405,10 +406,11 @@ namespace ElsaNex.ViewModels
         /// <summary>
         /// The one download task: streams into a ".part" file, checks it against the expected hash
         /// or size, then gives it its name. Whatever fails or is canceled leaves no file behind.
+        /// While a deploy runs, only its own steps may start one.
         /// </summary>
-        private async Task<DownloadState> TransferAsync(string title, string url, string directory, string fileName, bool uniqueName, long expectedSize, string expectedSha256, Action<DownloadState, double> report)
+        private async Task<DownloadState> TransferAsync(string title, string url, string directory, string fileName, bool uniqueName, bool deployStep, long expectedSize, string expectedSha256, Action<DownloadState, double> report)
         {
-            if (IsTaskActive)
+            if (_taskCts != null || (IsDeploying && !deployStep))
             {
                 Notify("下载", "当前已有下载任务，请等待完成或取消后再试。", StatusKind.Warning, 3000);
                 return DownloadState.Failed;
@@ -460,6 +462,7 @@ namespace ElsaNex.ViewModels
                 OnChanged();
                 string problem = await Task.Run(() => CheckFile(partial, expectedSize, expectedSha256));
                 if (problem != null) throw new InvalidDataException(problem);
+                cts.Token.ThrowIfCancellationRequested();
                 if (File.Exists(target)) File.Delete(target);
                 File.Move(partial, target);
                 _lastCompletedPath = target;

@@ -336,6 +336,7 @@ namespace ElsaNex.Views
             if (_locked)
             {
                 UpdateLockText();
+                _passwordBox.Focus();
                 return;
             }
             string password = _passwordBox.Text;

@@ -407,9 +407,10 @@ namespace ElsaNex.Views
             _grid.CellDoubleClick += async delegate(object sender, DataGridViewCellEventArgs args) { if (args.RowIndex >= 0) await DownloadSelectedAsync(); };
             _cloudGrid.CellDoubleClick += async delegate(object sender, DataGridViewCellEventArgs args) { if (args.RowIndex >= 0) await HandleCloudDoubleClickAsync(); };
             _cloudGrid.CellMouseDown += OnCloudGridCellMouseDown;
-            // Column 5 is the status column. Clicking it on a completed row opens the downloaded
-            // file, and OpenCompletedCloudFile ignores any other row.
-            _cloudGrid.CellClick += delegate(object sender, DataGridViewCellEventArgs args) { if (args.RowIndex >= 0 && args.ColumnIndex == 5) OpenCompletedCloudFile(); };
+            // Column 5 is the status column. Clicking it on a completed row opens that row's
+            // file, and OpenCompletedCloudFile ignores any other row. The row is the clicked one,
+            // since Mono raises CellClick before the selection moves.
+            _cloudGrid.CellClick += delegate(object sender, DataGridViewCellEventArgs args) { if (args.RowIndex >= 0 && args.ColumnIndex == 5) OpenCompletedCloudFile(_cloudGrid.Rows[args.RowIndex].Tag as CloudFileViewModel); };
             _mainTabs.SelectedIndexChanged += async delegate { await OnActiveTabChangedAsync(); };
             _mainTabs.DrawItem += OnMainTabDrawItem;
             // Loading starts on Shown rather than in the constructor so the window is visible
@@ -742,7 +743,7 @@ namespace ElsaNex.Views
             // A double-click on a folder navigates into it, on a completed file opens it, and on
             // any other file starts downloading it at once.
             if (item.IsFolder) await NavigateCloudFolderAsync(item);
-            else if (item.State == DownloadState.Completed) OpenCompletedCloudFile();
+            else if (item.State == DownloadState.Completed) OpenCompletedCloudFile(item);
             else await StartCloudDownloadAsync(item);
         }
 
@@ -774,7 +775,8 @@ namespace ElsaNex.Views
             RefreshUi();
 
             // The queue is drained right away only when nothing is downloading. Otherwise the
-            // running download's finally in StartCloudDownloadAsync drains it when it ends.
+            // running cloud download's finally in StartCloudDownloadAsync, or RunActionAsync after
+            // a tool download or deploy, drains it when it ends.
             if (!_viewModel.IsTaskActive) await ProcessCloudQueueAsync();
         }
 
@@ -921,9 +923,8 @@ namespace ElsaNex.Views
             }
         }
 
-        private void OpenCompletedCloudFile()
+        private void OpenCompletedCloudFile(CloudFileViewModel item)
         {
-            CloudFileViewModel item = GetSelectedCloudItem();
             if (item == null || item.IsFolder || item.State != DownloadState.Completed) return;
             // If the file was moved or deleted since download, the item falls back to Idle and its
             // remembered path is forgotten, so it can be downloaded again.
@@ -1051,6 +1052,8 @@ namespace ElsaNex.Views
                 RefreshUi();
                 RefreshGrid();
                 RefreshCloudGrid();
+                // Cloud files queued while a tool download or a deploy ran start when it ends.
+                if (!_viewModel.IsTaskActive && _cloudTaskQueue.Count > 0) await ProcessCloudQueueAsync();
             }
         }
 

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ElsaNex.Infrastructure;
 using ElsaNex.Services;
-using ElsaNex.ViewModels;
 using ElsaNex.Views;
 using Xunit;
+using static ElsaNex.Tests.Ui;
 
 namespace ElsaNex.Tests
 {
@@ -53,12 +52,12 @@ namespace ElsaNex.Tests
             CloudDriveService cloud = new CloudDriveService(_backend.Settings(), _http);
             OnCloudTab(cloud, (form, grid) =>
             {
-                Until(() => Status(form).Contains("云盘未连接"));
+                Until(() => Strip(form).Contains("云盘未连接"));
                 Assert.Empty(Names(grid));
                 Assert.False(cloud.LoginAsync("wrong", CancellationToken.None).Result);
                 Assert.False(string.IsNullOrEmpty(cloud.LastLoginError));
                 Click(form, "刷新目录");
-                Until(() => Status(form).Contains("云盘未连接：" + cloud.LastLoginError));
+                Until(() => Strip(form).Contains("云盘未连接：" + cloud.LastLoginError));
             });
         }
 
@@ -71,13 +70,13 @@ namespace ElsaNex.Tests
             OnCloudTab(Connected(), (form, grid) =>
             {
                 At(form, grid, "123 云盘", "文档", "z.txt");
-                Grid(grid, "OnCellDoubleClick", "文档", 1);
+                DoubleClick(grid, "文档");
                 At(form, grid, "123 云盘 / 文档", "sub", "y.txt");
-                Grid(grid, "OnCellDoubleClick", "sub", 1);
+                DoubleClick(grid, "sub");
                 At(form, grid, "123 云盘 / 文档 / sub", "x.txt");
                 Click(form, "返回上级");
                 At(form, grid, "123 云盘 / 文档", "sub", "y.txt");
-                Grid(grid, "OnCellDoubleClick", "sub", 1);
+                DoubleClick(grid, "sub");
                 At(form, grid, "123 云盘 / 文档 / sub", "x.txt");
                 Click(form, "根目录");
                 At(form, grid, "123 云盘", "文档", "z.txt");
@@ -110,7 +109,10 @@ namespace ElsaNex.Tests
             });
         }
 
-        /// <summary>A free name; the done row opens the file, or offers it again once moved.</summary>
+        /// <summary>
+        /// A free name; the done row's state cell opens its file even while another row is selected
+        /// (Mono raises CellClick before the selection moves), or offers it again once moved.
+        /// </summary>
         [Fact]
         public void Download_LandsUnderAFreeName_OpensFromTheStateCell()
         {
@@ -118,23 +120,26 @@ namespace ElsaNex.Tests
             string taken = Path.Combine(AppPaths.DefaultDownloadDirectory, name);
             string landed = Path.Combine(AppPaths.DefaultDownloadDirectory, "dl-" + _tag + " (1).txt");
             Put(name, "cloud content");
+            Put("docs/");
             Directory.CreateDirectory(AppPaths.DefaultDownloadDirectory);
             File.WriteAllText(taken, "already here");
             using (FakeShell shell = new FakeShell())
             {
                 OnCloudTab(Connected(), (form, grid) =>
                 {
-                    At(form, grid, "123 云盘", name);
-                    Grid(grid, "OnCellDoubleClick", name, 1);
+                    At(form, grid, "123 云盘", "docs", name);
+                    DoubleClick(grid, name);
                     Until(() => State(grid, name) == "打开");
                     Assert.Equal("100%", Row(grid, name).Cells[6].Value);
                     Assert.Equal("cloud content", File.ReadAllText(landed));
-                    Grid(grid, "OnCellClick", name, 5);
+                    Select(grid, "docs");
+                    Raise(grid, "OnCellClick", name, 5);
                     Assert.Contains(landed, shell.Opened());
                     File.Move(landed, landed + ".moved");
-                    Grid(grid, "OnCellClick", name, 5);
+                    Raise(grid, "OnCellClick", name, 5);
                     Assert.Contains("文件不存在", _dialogs);
                     Assert.NotEqual("打开", State(grid, name));
+                    Select(grid, name);
                     Menu(grid, "立即下载(&D)");
                     Until(() => State(grid, name) == "打开");
                     Assert.Equal("cloud content", File.ReadAllText(landed));
@@ -179,7 +184,7 @@ namespace ElsaNex.Tests
                 At(form, grid, "123 云盘", "a.txt");
                 _backend.Start();
                 Click(form, "刷新目录");
-                Until(() => Status(form).Contains("重新登录"));
+                Until(() => Strip(form).Contains("重新登录"));
                 Assert.False(cloud.HasSession);
             });
         }
@@ -199,89 +204,15 @@ namespace ElsaNex.Tests
             if (content != null) File.WriteAllText(path, content);
         }
 
-        /// <summary>A MainForm on its cloud tab; a dialog it opens is closed, its title kept.</summary>
         private void OnCloudTab(CloudDriveService cloud, Action<MainForm, DataGridView> body)
         {
-            Ui.Run(() =>
-            {
-                using (MainForm form = new MainForm(_backend.SettingsService(), _http, cloud))
-                using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 })
-                {
-                    closer.Tick += delegate
-                    {
-                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
-                        {
-                            _dialogs.Add(dialog.Text);
-                            dialog.Close();
-                        }
-                    };
-                    closer.Start();
-                    try
-                    {
-                        form.Show();
-                        Ui.Find<TabControl>(form).SelectedIndex = 1;
-                        body(form, Ui.All(form).OfType<DataGridView>().ElementAt(1));
-                    }
-                    finally
-                    {
-                        form.Close();
-                    }
-                }
-            });
-        }
-
-        private static void Until(Func<bool> condition)
-        {
-            Assert.True(Ui.Pump(condition));
+            Ui.WithMainForm(_backend, _http, cloud, 1, _dialogs, body);
         }
 
         /// <summary>Waits for this path label and these rows.</summary>
         private static void At(MainForm form, DataGridView grid, string path, params string[] names)
         {
             Until(() => Ui.All(form).OfType<Label>().Any(l => l.Text == path) && Names(grid).SequenceEqual(names));
-        }
-
-        private static string Status(MainForm form)
-        {
-            return Ui.Find<StatusStrip>(form).Items[0].Text;
-        }
-
-        private static void Click(MainForm form, string text)
-        {
-            Ui.Find<Button>(form, text).PerformClick();
-        }
-
-        private static string[] Names(DataGridView grid)
-        {
-            return grid.Rows.Cast<DataGridViewRow>().Select(r => ((CloudFileViewModel)r.Tag).Name).ToArray();
-        }
-
-        private static DataGridViewRow Row(DataGridView grid, string name)
-        {
-            return grid.Rows.Cast<DataGridViewRow>().First(r => ((CloudFileViewModel)r.Tag).Name == name);
-        }
-
-        private static string State(DataGridView grid, string name)
-        {
-            return (string)Row(grid, name).Cells[5].Value;
-        }
-
-        private static void Select(DataGridView grid, string name)
-        {
-            grid.ClearSelection();
-            Row(grid, name).Selected = true;
-        }
-
-        private static void Menu(DataGridView grid, string text)
-        {
-            grid.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
-        }
-
-        /// <summary>Raises the grid's own protected cell event on the row, as a mouse would.</summary>
-        private static void Grid(DataGridView grid, string onEvent, string name, int column)
-        {
-            Select(grid, name);
-            typeof(DataGridView).GetMethod(onEvent, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(column, Row(grid, name).Index) });
         }
     }
 }

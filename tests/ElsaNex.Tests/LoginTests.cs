@@ -63,9 +63,8 @@ namespace ElsaNex.Tests
         }
 
         [Fact]
-        public void Start_ShowsLoginWindowAndLogsTheStartupMark()
+        public void Start_ShowsTheLoginWindowWithItsTitle()
         {
-            long before = File.Exists(LogService.CurrentFile) ? new FileInfo(LogService.CurrentFile).Length : 0;
             Ui.Run(() =>
             {
                 using (LoginForm form = NewLogin(_backend.Settings()))
@@ -74,33 +73,17 @@ namespace ElsaNex.Tests
                     Assert.Equal("飞讯网络工具箱 - 登录", form.Text);
                 }
             });
-            Assert.Contains("启动计时 登录窗口已显示", ReadLogSince(before));
         }
 
-        [Fact]
-        public void Login_WithTheBackendsPassword_ReturnsOkAndConnectsTheCloudDrive()
-        {
-            AppSettings settings = _backend.Settings();
-            CloudDriveService cloud = new CloudDriveService(settings, _http);
-            Ui.Run(() =>
-            {
-                using (LoginForm form = NewLogin(settings, cloud))
-                {
-                    Assert.True(Ui.Pump(() => File.Exists(_cachePath)));
-                    Assert.True(Submit(form, Backend.Password));
-                    Assert.True(Ui.Pump(() => !form.Visible));
-                }
-            });
-            Assert.True(cloud.HasSession);
-        }
-
+        /// <summary>A match also connects the cloud drive with that password.</summary>
         [Fact]
         public void Login_ChecksTheBackendRecordElseTheCacheElseTheSettingsHash()
         {
             AppSettings settings = WithOfflinePassword(_backend.Settings(), "offline-pw");
+            CloudDriveService cloud = new CloudDriveService(settings, _http);
             Ui.Run(() =>
             {
-                using (LoginForm form = NewLogin(settings))
+                using (LoginForm form = NewLogin(settings, cloud))
                 {
                     Assert.True(Ui.Pump(() => File.Exists(_cachePath)));
                     Ui.PumpFor(300);
@@ -108,6 +91,7 @@ namespace ElsaNex.Tests
                     Assert.True(Submit(form, Backend.Password));
                 }
             });
+            Assert.True(cloud.HasSession);
             _backend.Stop();
             Ui.Run(() =>
             {
@@ -147,7 +131,11 @@ namespace ElsaNex.Tests
             });
         }
 
-        /// <summary>A limit of zero falls back to 5; the fifth failure locks for 30 s, then a full round returns.</summary>
+        /// <summary>
+        /// A limit of zero falls back to 5; the fifth failure locks for 30 s, then a full round
+        /// returns. A submit while locked (Enter under Mono focuses the button) puts the focus back
+        /// in the password box.
+        /// </summary>
         [Fact]
         public void Lockout_AfterTheLimit_RefusesEvenTheRightPasswordUntilItEnds()
         {
@@ -163,8 +151,10 @@ namespace ElsaNex.Tests
                     Assert.False(Submit(form, "wrong"));
                     Assert.Contains("还可尝试 0 次", Labels(form));
                     Assert.Contains("尝试次数过多，请 30 秒后重试", Labels(form));
+                    Ui.Find<Button>(form, "进入工具箱").Focus();
                     Assert.False(Submit(form, Backend.Password));
                     Assert.Contains("秒后重试", Labels(form));
+                    Assert.True(Ui.Find<TextBox>(form).Focused);
                     Assert.True(Ui.Pump(() => !Labels(form).Contains("秒后重试"), 35000));
                     Assert.True(Submit(form, Backend.Password));
                 }

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Text;
@@ -12,6 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ElsaNex.Services;
 using ElsaNex.Stub;
+using ElsaNex.Views;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -81,6 +83,96 @@ namespace ElsaNex.Tests
         public static T Find<T>(Control root, string text = null) where T : Control
         {
             return All(root).OfType<T>().First(c => text == null || c.Text == text);
+        }
+
+        /// <summary>
+        /// A MainForm as the start makes it, shown on the given tab; every dialog it opens is
+        /// answered OK, and its title kept.
+        /// </summary>
+        public static void WithMainForm(Backend backend, HttpClient http, CloudDriveService cloud, int tab, List<string> dialogs, Action<MainForm, DataGridView> body)
+        {
+            Run(() =>
+            {
+                using (MainForm form = new MainForm(backend.SettingsService(), http, cloud))
+                using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    closer.Tick += delegate
+                    {
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
+                        {
+                            dialogs.Add(dialog.Text);
+                            dialog.DialogResult = DialogResult.OK;
+                        }
+                    };
+                    closer.Start();
+                    try
+                    {
+                        form.Show();
+                        Find<TabControl>(form).SelectedIndex = tab;
+                        body(form, All(form).OfType<DataGridView>().ElementAt(tab));
+                    }
+                    finally
+                    {
+                        form.Close();
+                    }
+                }
+            });
+        }
+
+        public static void Until(Func<bool> condition)
+        {
+            Xunit.Assert.True(Pump(condition));
+        }
+
+        /// <summary>The status strip's label: 0 status, 1 count, 2 last sync, 3 right-click menu or cloud.</summary>
+        public static string Strip(Form form, int label = 0)
+        {
+            return Find<StatusStrip>(form).Items[label].Text;
+        }
+
+        public static void Click(Form form, string text)
+        {
+            Find<Button>(form, text).PerformClick();
+        }
+
+        /// <summary>Column 1 of either grid holds the name.</summary>
+        public static string[] Names(DataGridView grid)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value).ToArray();
+        }
+
+        public static DataGridViewRow Row(DataGridView grid, string name)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == name);
+        }
+
+        public static string State(DataGridView grid, string name)
+        {
+            return (string)Row(grid, name).Cells[5].Value;
+        }
+
+        public static void Select(DataGridView grid, string name)
+        {
+            grid.ClearSelection();
+            Row(grid, name).Selected = true;
+        }
+
+        public static void Menu(DataGridView grid, string text)
+        {
+            grid.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
+        }
+
+        /// <summary>Raises the grid's own protected cell event on the row, as a mouse would.</summary>
+        public static void Raise(DataGridView grid, string onEvent, string name, int column)
+        {
+            typeof(DataGridView).GetMethod(onEvent, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(column, Row(grid, name).Index) });
+        }
+
+        /// <summary>A double-click: the first click has selected the row.</summary>
+        public static void DoubleClick(DataGridView grid, string name)
+        {
+            Select(grid, name);
+            Raise(grid, "OnCellDoubleClick", name, 1);
         }
     }
 
