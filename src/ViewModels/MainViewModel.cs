@@ -285,7 +285,7 @@ namespace ElsaNex.ViewModels
         /// </summary>
         public async Task DeployAsync()
         {
-            if (IsDeploying || IsTaskActive) return;
+            if (IsTaskActive) return;
             List<DownloadItemViewModel> targets = _items.Where(item => item.FirstDeploy).ToList();
             if (targets.Count == 0) return;
             IsDeploying = true;

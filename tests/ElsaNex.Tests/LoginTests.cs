@@ -48,13 +48,6 @@ namespace ElsaNex.Tests
             return form.DialogResult == DialogResult.OK;
         }
 
-        private static string Labels(Form form)
-        {
-            StringBuilder text = new StringBuilder();
-            foreach (Control control in Ui.All(form)) if (control is Label) text.Append(control.Text).Append('\n');
-            return text.ToString();
-        }
-
         private static AppSettings WithOfflinePassword(AppSettings settings, string password)
         {
             settings.PasswordSalt = "c2FsdHNhbHRzYWx0c2FsdA==";
@@ -122,11 +115,11 @@ namespace ElsaNex.Tests
                 {
                     Assert.True(Ui.Pump(() => File.Exists(_cachePath)));
                     Assert.False(Submit(form, "wrong"));
-                    Assert.Contains("密码不正确", Labels(form));
-                    Assert.Contains("还可尝试 4 次", Labels(form));
+                    Assert.Contains("密码不正确", Ui.Labels(form));
+                    Assert.Contains("还可尝试 4 次", Ui.Labels(form));
                     Assert.False(Submit(form, string.Empty));
-                    Assert.Contains("请输入登录密码", Labels(form));
-                    Assert.Contains("还可尝试 4 次", Labels(form));
+                    Assert.Contains("请输入登录密码", Ui.Labels(form));
+                    Assert.Contains("还可尝试 4 次", Ui.Labels(form));
                 }
             });
         }
@@ -147,15 +140,15 @@ namespace ElsaNex.Tests
                 {
                     Assert.True(Ui.Pump(() => File.Exists(_cachePath)));
                     for (int i = 0; i < 4; i++) Assert.False(Submit(form, "wrong"));
-                    Assert.Contains("还可尝试 1 次", Labels(form));
+                    Assert.Contains("还可尝试 1 次", Ui.Labels(form));
                     Assert.False(Submit(form, "wrong"));
-                    Assert.Contains("还可尝试 0 次", Labels(form));
-                    Assert.Contains("尝试次数过多，请 30 秒后重试", Labels(form));
+                    Assert.Contains("还可尝试 0 次", Ui.Labels(form));
+                    Assert.Contains("尝试次数过多，请 30 秒后重试", Ui.Labels(form));
                     Ui.Find<Button>(form, "进入工具箱").Focus();
                     Assert.False(Submit(form, Backend.Password));
-                    Assert.Contains("秒后重试", Labels(form));
+                    Assert.Contains("秒后重试", Ui.Labels(form));
                     Assert.True(Ui.Find<TextBox>(form).Focused);
-                    Assert.True(Ui.Pump(() => !Labels(form).Contains("秒后重试"), 35000));
+                    Assert.True(Ui.Pump(() => !Ui.Labels(form).Contains("秒后重试"), 35000));
                     Assert.True(Submit(form, Backend.Password));
                 }
             });

@@ -119,6 +119,14 @@ namespace ElsaNex.Tests
             });
         }
 
+        /// <summary>Every label's text, a line each.</summary>
+        public static string Labels(Form form)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (Control control in All(form)) if (control is Label) text.Append(control.Text).Append('\n');
+            return text.ToString();
+        }
+
         public static void Until(Func<bool> condition)
         {
             Xunit.Assert.True(Pump(condition));

@@ -72,11 +72,6 @@ namespace ElsaNex.Tests
             });
         }
 
-        private static string Labels(Form form)
-        {
-            return string.Join("\n", All(form).OfType<Label>().Select(l => l.Text));
-        }
-
         [Fact]
         public void ToolList_ShowsTheBackendsToolsInOrder_AndAnUnreachableBackendWithDetails()
         {
