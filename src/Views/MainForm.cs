@@ -919,7 +919,7 @@ namespace ElsaNex.Views
                 RefreshUi();
                 // A download started directly drains any queue that built up while it ran.
                 // Queue-driven downloads leave that to the running ProcessCloudQueueAsync.
-                if (!fromQueue) await ProcessCloudQueueAsync();
+                if (!fromQueue && _cloudTaskQueue.Count > 0) await ProcessCloudQueueAsync();
             }
         }
 
@@ -945,7 +945,7 @@ namespace ElsaNex.Views
 
         private async System.Threading.Tasks.Task NavigateCloudFolderAsync(CloudFileViewModel folder)
         {
-            if (folder == null) return;
+            if (folder == null || _cloudLoading) return;
             long id;
             // Only folders with numeric ids can be entered. Anything else is ignored without
             // navigating.

@@ -148,10 +148,11 @@ namespace ElsaNex.Tests
         }
 
         [Fact]
-        public void Queue_DownloadsInQueueOrder_RemovedFileIsNotDownloaded()
+        public void Queue_DownloadsInQueueOrder_RemovedFileIsNotDownloaded_AndWaitsForAToolDownload()
         {
             string[] n = new[] { "a", "b", "c", "d" }.Select(x => x + "-" + _tag + ".txt").ToArray();
             foreach (string name in n) Put(name, name);
+            _backend.AddTool("big.bin", new byte[32 << 20], "Big", false);
             OnCloudTab(Connected(), (form, grid) =>
             {
                 At(form, grid, "123 云盘", n);
@@ -171,6 +172,14 @@ namespace ElsaNex.Tests
                 Assert.True(done[0] >= 0 && done[0] < done[2] && done[2] < done[3]);
                 Assert.Equal("未下载", State(grid, n[1]));
                 Assert.False(File.Exists(Path.Combine(AppPaths.DefaultDownloadDirectory, n[1])));
+                // Queued during a tool download, b starts when that ends.
+                DataGridView tools = Ui.All(form).OfType<DataGridView>().First();
+                Until(() => tools.Rows.Count == 1);
+                DoubleClick(tools, "Big");
+                Select(grid, n[1]);
+                Menu(grid, "加入任务队列(&Q)");
+                Assert.Equal("排队中", State(grid, n[1]));
+                Until(() => State(grid, n[1]) == "打开");
             });
         }
 
