@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ElsaNex.Infrastructure;
 using ElsaNex.Models;
@@ -203,7 +204,7 @@ namespace ElsaNex.Views
             // The flag is set before the task is queued, so a repeated Shown event cannot start a
             // second sync.
             _syncStarted = true;
-            System.Threading.Tasks.Task.Run(() =>
+            Task.Run(() =>
             {
                 ToolboxPasswordRecord cached = null;
                 ToolboxPasswordRecord remote = null;
@@ -329,7 +330,7 @@ namespace ElsaNex.Views
             Close();
         }
 
-        private async System.Threading.Tasks.Task AttemptLoginAsync()
+        private async Task AttemptLoginAsync()
         {
             // While locked, a submit only refreshes the countdown. It is not checked and not
             // counted.

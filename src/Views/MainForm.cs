@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ElsaNex.Infrastructure;
 using ElsaNex.Models;
@@ -420,7 +421,7 @@ namespace ElsaNex.Views
             Resize += OnFormResized;
         }
 
-        private async System.Threading.Tasks.Task InitializeAsync()
+        private async Task InitializeAsync()
         {
             try
             {
@@ -443,7 +444,7 @@ namespace ElsaNex.Views
             get { return _mainTabs != null && _mainTabs.SelectedTab == _cloudPage; }
         }
 
-        private async System.Threading.Tasks.Task RefreshActiveAsync()
+        private async Task RefreshActiveAsync()
         {
             if (IsCloudActive)
             {
@@ -514,7 +515,7 @@ namespace ElsaNex.Views
             }
         }
 
-        private async System.Threading.Tasks.Task OnActiveTabChangedAsync()
+        private async Task OnActiveTabChangedAsync()
         {
             // One search box serves both tabs, and each tab keeps its own filter. Setting Text
             // raises TextChanged, and ApplySearchQuery then writes the same value back to the
@@ -559,7 +560,7 @@ namespace ElsaNex.Views
             _cloudRootButton.Enabled = cloud && !_cloudLoading && _cloudFolders.Count > 1;
         }
 
-        private async System.Threading.Tasks.Task LoadCloudFolderAsync(bool forceRefresh)
+        private async Task LoadCloudFolderAsync(bool forceRefresh)
         {
             // Only one listing runs at a time. Any click made during a load is dropped, not
             // queued.
@@ -736,7 +737,7 @@ namespace ElsaNex.Views
                 _cloudGrid.CurrentCell = _cloudGrid.Rows[e.RowIndex].Cells[e.ColumnIndex];
         }
 
-        private async System.Threading.Tasks.Task HandleCloudDoubleClickAsync()
+        private async Task HandleCloudDoubleClickAsync()
         {
             CloudFileViewModel item = GetSelectedCloudItem();
             if (item == null) return;
@@ -747,7 +748,7 @@ namespace ElsaNex.Views
             else await StartCloudDownloadAsync(item);
         }
 
-        private async System.Threading.Tasks.Task QueueSelectedCloudFileAsync()
+        private async Task QueueSelectedCloudFileAsync()
         {
             CloudFileViewModel item = GetSelectedCloudItem();
             if (item == null || item.IsFolder || item.State == DownloadState.Completed) return;
@@ -809,7 +810,7 @@ namespace ElsaNex.Views
             RefreshUi();
         }
 
-        private async System.Threading.Tasks.Task ProcessCloudQueueAsync()
+        private async Task ProcessCloudQueueAsync()
         {
             // If a drain is already running, new entries are picked up by its loop.
             if (_cloudQueueProcessing) return;
@@ -846,7 +847,7 @@ namespace ElsaNex.Views
             }
         }
 
-        private async System.Threading.Tasks.Task DownloadSelectedCloudFileAsync()
+        private async Task DownloadSelectedCloudFileAsync()
         {
             CloudFileViewModel item = GetSelectedCloudItem();
             if (item == null || item.IsFolder) return;
@@ -859,7 +860,7 @@ namespace ElsaNex.Views
             return _cloudGrid.SelectedRows[0].Tag as CloudFileViewModel;
         }
 
-        private async System.Threading.Tasks.Task StartCloudDownloadAsync(CloudFileViewModel item, bool fromQueue = false)
+        private async Task StartCloudDownloadAsync(CloudFileViewModel item, bool fromQueue = false)
         {
             if (item == null || item.IsFolder) return;
             // Only one download runs at a time across both tabs, because the view model holds a
@@ -943,7 +944,7 @@ namespace ElsaNex.Views
             MessageBox.Show(this, "下载文件已被移动或删除，状态已恢复为可下载。", "文件不存在", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        private async System.Threading.Tasks.Task NavigateCloudFolderAsync(CloudFileViewModel folder)
+        private async Task NavigateCloudFolderAsync(CloudFileViewModel folder)
         {
             if (folder == null || _cloudLoading) return;
             long id;
@@ -958,7 +959,7 @@ namespace ElsaNex.Views
             await LoadCloudFolderAsync(false);
         }
 
-        private async System.Threading.Tasks.Task GoCloudUpAsync()
+        private async Task GoCloudUpAsync()
         {
             if (_cloudFolders.Count <= 1 || _cloudLoading) return;
             _cloudFolders.RemoveAt(_cloudFolders.Count - 1);
@@ -966,7 +967,7 @@ namespace ElsaNex.Views
             await LoadCloudFolderAsync(false);
         }
 
-        private async System.Threading.Tasks.Task GoCloudRootAsync()
+        private async Task GoCloudRootAsync()
         {
             if (_cloudFolders.Count <= 1 || _cloudLoading) return;
             _cloudFolders.RemoveRange(1, _cloudFolders.Count - 1);
@@ -1006,14 +1007,14 @@ namespace ElsaNex.Views
             _cloudStatusKind = kind;
         }
 
-        private async System.Threading.Tasks.Task ConfirmDeployAsync()
+        private async Task ConfirmDeployAsync()
         {
             string message = string.Format(CultureInfo.InvariantCulture, "当前工具列表中有 {0} 个工具标记为“首次部署”。\n\n程序会按列表顺序逐个下载并运行这些工具，不再读取 setup.txt。\n确定开始吗？", _viewModel.FirstDeployCount);
             if (MessageBox.Show(this, message, "首次部署", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
             await RunActionAsync(delegate { return _viewModel.DeployAsync(); });
         }
 
-        private async System.Threading.Tasks.Task DownloadSelectedAsync()
+        private async Task DownloadSelectedAsync()
         {
             DownloadItemViewModel item = GetSelectedItem();
             if (item == null) return;
@@ -1036,7 +1037,7 @@ namespace ElsaNex.Views
         /// Errors from tool actions are logged and shown, never rethrown. All three views are
         /// redrawn whatever the outcome.
         /// </summary>
-        private async System.Threading.Tasks.Task RunActionAsync(Func<System.Threading.Tasks.Task> action)
+        private async Task RunActionAsync(Func<Task> action)
         {
             try
             {
