@@ -134,7 +134,7 @@ namespace ElsaNex.Views
 
             _versionLabel = new Label
             {
-                Text = "程序版本 v3.2.5",
+                Text = "程序版本 v" + AppInfo.Version,
                 Dock = DockStyle.Fill,
                 ForeColor = Color.FromArgb(107, 122, 147),
                 TextAlign = ContentAlignment.BottomLeft

@@ -106,7 +106,7 @@ namespace ElsaNex.Views
             BuildUi();
             WireEvents();
             ApplyAdaptiveSize();
-            Text = "飞讯网络工具箱  v3.2.5";
+            Text = "飞讯网络工具箱  v" + AppInfo.Version;
             try { Icon = Icon.ExtractAssociatedIcon(AppPaths.ExecutablePath); } catch { }
             // Polls every 500 ms so progress cells, toast expiry and relative times advance even
             // when no event fires.
@@ -142,7 +142,7 @@ namespace ElsaNex.Views
             banner.Controls.Add(title);
             Label sub = new Label { Text = "VALNETOR NET OPS KIT", Font = new Font("Segoe UI", 8F, FontStyle.Regular, GraphicsUnit.Point), ForeColor = Color.FromArgb(148, 163, 184), AutoSize = true, Location = new Point(22, 39) };
             banner.Controls.Add(sub);
-            Label version = new Label { Text = "程序版本 v3.2.5", ForeColor = Color.FromArgb(191, 219, 254), Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Regular, GraphicsUnit.Point), Dock = DockStyle.Right, Width = 170, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0) };
+            Label version = new Label { Text = "程序版本 v" + AppInfo.Version, ForeColor = Color.FromArgb(191, 219, 254), Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Regular, GraphicsUnit.Point), Dock = DockStyle.Right, Width = 170, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0) };
             banner.Controls.Add(version);
 
             FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true, Padding = new Padding(0, 6, 0, 0) };
@@ -375,7 +375,7 @@ namespace ElsaNex.Views
             _countLabel = new ToolStripStatusLabel("共 0 个工具");
             _lastRefreshLabel = new ToolStripStatusLabel("尚未同步");
             _contextMenuLabel = new ToolStripStatusLabel("右键菜单：未知");
-            _versionLabel = new ToolStripStatusLabel("飞讯网络 3.2.5");
+            _versionLabel = new ToolStripStatusLabel("飞讯网络 " + AppInfo.Version);
             status.Items.Add(_statusLabel);
             status.Items.Add(_countLabel);
             status.Items.Add(_lastRefreshLabel);
