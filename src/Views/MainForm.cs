@@ -1145,7 +1145,7 @@ namespace ElsaNex.Views
 
             // The recent list is rebuilt each tick. The selection is restored by matching line
             // text, so it survives only while that line is unchanged.
-            object selection = _recentList.SelectedItem as string;
+            object selection = _recentList.SelectedItem;
             _recentList.BeginUpdate();
             try
             {
