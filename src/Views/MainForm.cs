@@ -375,7 +375,7 @@ namespace ElsaNex.Views
             _countLabel = new ToolStripStatusLabel("共 0 个工具");
             _lastRefreshLabel = new ToolStripStatusLabel("尚未同步");
             _contextMenuLabel = new ToolStripStatusLabel("右键菜单：未知");
-            _versionLabel = new ToolStripStatusLabel("飞讯网络 " + AppInfo.Version);
+            _versionLabel = new ToolStripStatusLabel(_viewModel.VersionText);
             status.Items.Add(_statusLabel);
             status.Items.Add(_countLabel);
             status.Items.Add(_lastRefreshLabel);
